@@ -9,15 +9,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using ChatManagerShared;
 using Newtonsoft.Json;
-using PlatformAccountShopeeApi.Chat;
-using PlatformAccountShopeeApi.LoginRelated;
 using RabbitMQ.Client;
 using SixLabors.ImageSharp;
 using Websocket.Client;
 using Campaign = ChatManagerShared.Campaign;
 using NorreNo;
 using RabbitMQ.Client.Events;
-using PriorityQueues;
 using System.Text.Encodings.Web;
 using Serilog.Extensions.Logging;
 

@@ -18,11 +18,8 @@ using ChatManagerShared;
 using ChatManagerShared.Models.WebsocketAgent;
 using ChatManagerShared.Helpers;
 using Newtonsoft.Json.Linq;
-using ChatManagerShared.Models.ResultMetas;
 using RabbitMQ.Client.Events;
 using static ChatManagerShared.ChatM;
-using ParallelQueues;
-using ChatManagerShared.Models.SendMessages;
 #pragma warning disable CS0618
 #pragma warning disable CS8073
 #pragma warning disable CS8602
@@ -32,14 +29,87 @@ namespace NorreNo
     public partial class Program
     {
 
+        /// <summary>
+        /// Publishes a customer's message as a Contact record with Source "Inbox".
+        /// </summary>
         public static async Task RabbitContact(ShopeeWsMessageContent message, Account account)
         {
-
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                PublishChatRecord(message, account, "Contact", "Inbox", null, 0);
+            }
+            catch (Exception x)
+            {
+                Log.Error($"RabbitContact step {Step}: {x.Message}", "Error");
+            }
         }
+        /// <summary>
+        /// Publishes a message sent from the shop as an Account record carrying the agent (Detail.Note)
+        /// and message (Data.Id) that produced it.
+        /// </summary>
         public static async Task RabbitAccount(
             ShopeeWsMessageContent message,Account account, string AgentId = "0", long msgId = 0, bool dariCRM = false)
         {
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                PublishChatRecord(message, account, "Account", dariCRM ? "OutboxCRM" : "Outbox", AgentId, msgId);
+            }
+            catch (Exception x)
+            {
+                Log.Error($"RabbitAccount step {Step}: {x.Message}", "Error");
+            }
+        }
 
+        /// <summary>
+        /// Builds the record of one chat message, filled as RabbitAccountFailed fills its own, and
+        /// publishes it on the same queue through the hub. Body is what the message shows: the text,
+        /// the picture url, the video id, the product name or the sticker url.
+        /// </summary>
+        static void PublishChatRecord(ShopeeWsMessageContent message, Account account, string cmd, string source, string note, long msgId)
+        {
+            DateTime now = DateTime.Now.ToUniversalTime();
+            string body = message.type switch
+            {
+                "text" => message.content?.text,
+                "image" => message.content?.url,
+                "video" => message.content?.vid,
+                "product" => message.content?.product_name,
+                "sticker" => $"https://deo.shopeemobile.com/shopee/shopee-sticker-live-id/packs/{message.content?.sticker_package_id}/{message.content?.sticker_id}@1x.png",
+                _ => ""
+            };
+            RabbitMsg LstQueue = new RabbitMsg
+            {
+                Id = IdGenerator2.NextId(),
+                TenantId = ChatM.CurrentUser.TenantId,
+                Secret = ChatM.CurrentUser.Secret,
+                Cmd = cmd,
+                Source = source,
+                SenderId = message.from_id.ToString(),
+                SenderName = message.from_user_name,
+                ToId = message.to_id.ToString(),
+                CvrId = message.conversation_id,
+                ToName = message.to_user_name,
+                Data = new Campaign
+                {
+                    Id = msgId, Desc = "", Start = now, End = now, ChannelId = 1504, ChannelNm = "Shopee.co.id",
+                    AccountIds = "0", ListIds = "0", Tags = "", Subject = "", Body = "", BodyText = "", BodyHtml = "",
+                    Attachment = "[]", ColumnExcel = ""
+                },
+                Detail = new CampaignResult
+                {
+                    Subject = "", BodyType = (message.type == "text") ? 1 : 3, Body = body, Status = 1, Tags = "",
+                    Created = now, Up = now, ProcessBy = account.Id, Note = note
+                },
+                Created = now,
+                Contact = new CampaignContact()
+            };
+            var argm = new Dictionary<string, object> { { "x-message-ttl", ChatM.RabbitExpired } };
+            string queue = ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain;
+            new RabbitMQAgent(clientAgent, Account, queue, true, false, false, argm).BasicPublish("", queue, null, JsonConvert.SerializeObject(LstQueue));
         }
 
         /// <summary>
@@ -187,8 +257,8 @@ namespace NorreNo
         }
         public static Chatbot Bot = null;
         public static Chatbot Bot2 = null;
-        public static AxInbox Inbox = null;
-        public static ShopeeOutbox Outbox = null;
+        public static AxInbox Inbox = new AxInbox();
+        public static ShopeeOutbox Outbox = new ShopeeOutbox();
         public static ChatSessions Session = new ChatSessions();
         public static ShopeeSession _ShopeeSession = new ShopeeSession();
 

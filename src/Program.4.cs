@@ -1,5 +1,5 @@
 using ChatManagerShared;
-using ChatManagerShared.ChatM;
+using static ChatManagerShared.ChatM;
 using ChatManagerShared.Models.WebsocketAgent;
 using Newtonsoft.Json;
 using System;
@@ -8,11 +8,8 @@ using System.Security.Authentication;
 using Websocket.Client;
 using Serilog;
 using System.Threading.Tasks;
-using ChatManagerShared.Models;
-using ChatManagerShared.Models.Ldap.Login;
 using System.Collections.Generic;
 using ChatManagerShared.Helpers;
-using ChatManagerShared.Models.Jadwals;
 
 namespace NorreNo
 {
@@ -164,7 +161,7 @@ namespace NorreNo
                                                             // used once and removed, so the next message to the
                                                             // same customer falls back to "0", 0, false unless a
                                                             // new entry is added.
-                                                            ListRabbit? rbt = ListPsnRbt.FirstOrDefault(x => x.CustomerId == pesan.to_id);
+                                                            ListRabbit? rbt = ListPsnRbt.FirstOrDefault(x => x.IdTo == pesan.to_id.ToString());
                                                             if (rbt != null)
                                                             {
                                                                 await RabbitAccount(pesan, account, rbt.IdAgent, rbt.IdPesan, rbt.dariCRM);
@@ -176,7 +173,7 @@ namespace NorreNo
                                                             break;
                                                         case "image":
                                                             Serilog.Log.Debug($"Send To: {pesan.to_user_name} - Image [{pesan.content?.url}]");
-                                                            ListRabbit? rbtImage = ListPsnRbt.FirstOrDefault(x => x.CustomerId == pesan.to_id);
+                                                            ListRabbit? rbtImage = ListPsnRbt.FirstOrDefault(x => x.IdTo == pesan.to_id.ToString());
                                                             if (rbtImage != null)
                                                             {
                                                                 await RabbitAccount(pesan, account, rbtImage.IdAgent, rbtImage.IdPesan, rbtImage.dariCRM);

@@ -4,10 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ChatManagerShared;
@@ -15,6 +18,7 @@ using static ChatManagerShared.ChatM;
 using ChatManagerShared.Models.WebsocketAgent;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using Serilog;
 using SixLabors.ImageSharp;
 using Websocket.Client;
 using static NorreNo.Program;
@@ -30,6 +34,7 @@ public partial class Program
 
     static async Task Main(string[] args)
     {
+        Serilog.Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Console().CreateLogger();
         // Only under a debugger are the command-line arguments built from session files on disk;
         // otherwise they must come from the hub that launched the process.
         if (Debugger.IsAttached)
@@ -561,6 +566,7 @@ public partial class Program
                     await Task.Delay(TimeSpan.FromSeconds(timeReconnect), cancellationToken);
 
                 }
+                IsRunningReconnect = false;
 
             }
         }
@@ -574,6 +580,54 @@ public partial class Program
             Serilog.Log.Error("ReconnectWebsocketClient Step = {0}, {1}", Step, e.Message);
         }
 
+    }
+
+    /// <summary>
+    /// Opens the marketplace's chat push on WsUrl, or on the SHOPEE_WS_URL setting, in place of the
+    /// client before. Every connect logs in; a dropped connection starts ReconnectWebsocketClient.
+    /// </summary>
+    public static async Task Start()
+    {
+        int Step = 0;
+        try
+        {
+            Step = 1;
+            client?.Dispose();
+            Step = 2;
+            var pushClient = new WebsocketClient(new Uri(Environment.GetEnvironmentVariable("SHOPEE_WS_URL") ?? WsUrl))
+            {
+                Name = "Shopee",
+                IsReconnectionEnabled = false,
+                ReconnectTimeout = null,
+                LostReconnectTimeout = null,
+                ErrorReconnectTimeout = null
+            };
+            client = pushClient;
+            Step = 3;
+            pushClient.MessageReceived.Subscribe(msg => OnMessageReceived(msg, Account));
+            pushClient.ReconnectionHappened.Subscribe(info =>
+            {
+                Serilog.Log.Information("Connected to Shopee push, type: {0}", info.Type);
+                IsConnected = true;
+                Login();
+            });
+            pushClient.DisconnectionHappened.Subscribe(info =>
+            {
+                // Exit and ByUser come from Start replacing the client or Stop disposing it.
+                if (info.Type == DisconnectionType.Exit || info.Type == DisconnectionType.ByUser) return;
+                Serilog.Log.Warning("Shopee push disconnected, type: {0}, error: {1}", info.Type, info.Exception?.Message);
+                IsConnected = false;
+                if (!IsRunningReconnect) cancellationTokenSourceReconnnect = new CancellationTokenSource();
+                var token = cancellationTokenSourceReconnnect.Token;
+                Task.Run(() => ReconnectWebsocketClient(token));
+            });
+            Step = 4;
+            await pushClient.Start();
+        }
+        catch (Exception e)
+        {
+            Serilog.Log.Error($"Start step {Step}: {e.Message}");
+        }
     }
     #endregion RUN BOT  
     #region Login
@@ -630,6 +684,124 @@ public partial class Program
         else if (tipe == "image")
         {
             await SendMessageImage(Int64.Parse(to), media, caption, campaignId, campaignResultId, Convert.ToInt64(accountId), null);
+        }
+    }
+
+    private static readonly HttpClient http = new HttpClient();
+
+    /// <summary>
+    /// The marketplace's chat API, or the SHOPEE_API_URL setting.
+    /// </summary>
+    public static string ApiUrl => Environment.GetEnvironmentVariable("SHOPEE_API_URL") ?? "https://seller.shopee.co.id/webchat/api/v1.2/";
+
+    /// <summary>
+    /// Posts to the chat API with the session's token, cookie and device id. A refusal throws with the
+    /// status and the API's answer.
+    /// </summary>
+    static async Task<T> PostShopee<T>(string path, HttpContent content)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, ApiUrl + path) { Content = content };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _ShopeeSession.token);
+        request.Headers.TryAddWithoutValidation("Cookie", _ShopeeSession.Cookie);
+        request.Headers.TryAddWithoutValidation("X-Device-Id", _ShopeeSession.DeviceID);
+        var response = await http.SendAsync(request);
+        string body = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new HttpRequestException($"{(int)response.StatusCode} {body}");
+        }
+        return JsonConvert.DeserializeObject<T>(body);
+    }
+
+    static StringContent JsonContent(object value) => new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
+
+    /// <summary>
+    /// A send that the API refuses or that throws is reported through RabbitAccountFailed.
+    /// </summary>
+    public static async Task SendMessageText(long to, string text, long campaignId, long campaignResultId, long accountId, string IdAlias)
+    {
+        int Step = 0;
+        try
+        {
+            Step = 1;
+            ShopeeMsgText msg = new ShopeeMsgText
+            {
+                request_id = Guid.NewGuid().ToString(),
+                to_id = to,
+                type = "text",
+                content = new ShopeeMsgContentText { text = text },
+                shop_id = _ShopeeSession.user.shop_Id,
+                chat_send_option = new ShopeeMsgSendOption(),
+                entry_point = "direct_chat_entry_point",
+                device_id = _ShopeeSession.DeviceID,
+                source = "pc",
+                re_policy = new ShopeeMsgPolicy { dfp_access_f = "" }
+            };
+            Step = 2;
+            ShopeeRsSendText rs = await PostShopee<ShopeeRsSendText>("messages", JsonContent(msg));
+            Step = 3;
+            Serilog.Log.Information("Text {0} sent to {1} {2}, campaign {3}/{4}", rs.id, to, IdAlias, campaignId, campaignResultId);
+        }
+        catch (Exception e)
+        {
+            Serilog.Log.Error($"SendMessageText step {Step}: {e.Message}");
+            await RabbitAccountFailed(to.ToString(), text, accountId, true, campaignId, e.Message);
+        }
+    }
+
+    /// <summary>
+    /// Fetches the picture, uploads it and sends it with its real size; a caption follows as text. A
+    /// send that the API refuses or that throws is reported through RabbitAccountFailed.
+    /// </summary>
+    public static async Task SendMessageImage(long to, string url, string caption, long campaignId, long campaignResultId, long accountId, string IdAlias)
+    {
+        int Step = 0;
+        try
+        {
+            Step = 1;
+            byte[] picture = await http.GetByteArrayAsync(url);
+            Step = 2;
+            var info = Image.Identify(picture);
+            Step = 3;
+            var form = new MultipartFormDataContent { { new ByteArrayContent(picture), "file", Path.GetFileName(new Uri(url).LocalPath) } };
+            ShopeeRsUploadImage upload = await PostShopee<ShopeeRsUploadImage>("images", form);
+            Step = 4;
+            ShopeeMsgImage msg = new ShopeeMsgImage
+            {
+                request_id = Guid.NewGuid().ToString(),
+                to_id = to,
+                type = "image",
+                content = new ShopeeMsgContentImage
+                {
+                    width = info.Width,
+                    height = info.Height,
+                    url_hash = upload.url_hash,
+                    url = upload.url,
+                    thumb_url = upload.thumbnail,
+                    thumb_width = upload.thumb_width,
+                    thumb_height = upload.thumb_height,
+                    file_server_id = upload.file_server_id
+                },
+                shop_id = _ShopeeSession.user.shop_Id,
+                chat_send_option = new ShopeeMsgSendOption(),
+                entry_point = "direct_chat_entry_point",
+                device_id = _ShopeeSession.DeviceID,
+                source = "pc",
+                re_policy = new ShopeeMsgPolicy { dfp_access_f = "" }
+            };
+            Step = 5;
+            ShopeeRsSendImage rs = await PostShopee<ShopeeRsSendImage>("messages", JsonContent(msg));
+            Step = 6;
+            Serilog.Log.Information("Image {0} sent to {1} {2}, campaign {3}/{4}", rs.id, to, IdAlias, campaignId, campaignResultId);
+            if (!string.IsNullOrEmpty(caption))
+            {
+                await SendMessageText(to, caption, campaignId, campaignResultId, accountId, IdAlias);
+            }
+        }
+        catch (Exception e)
+        {
+            Serilog.Log.Error($"SendMessageImage step {Step}: {e.Message}");
+            await RabbitAccountFailed(to.ToString(), url, accountId, false, campaignId, e.Message);
         }
     }
 
