@@ -31,8 +31,8 @@ public class AgentTests
     [Fact]
     public void InitAnswerSetsTheSettings()
     {
-        // Start runs after the settings; nothing listens on this port.
-        Environment.SetEnvironmentVariable("SHOPEE_WS_URL", $"ws://127.0.0.1:{Rig.FreePort()}/");
+        // Start runs after the settings; nothing here can listen on port 1.
+        Environment.SetEnvironmentVariable("SHOPEE_WS_URL", "ws://127.0.0.1:1/");
         Program.Account = new Account { Id = 5 };
         var data = JsonNode.Parse(File.ReadAllText(Path.Combine(Rig.Stubs, "Hub", "hub-settings.json")));
         Program.MsgWebsocketAgent(ResponseMessage.TextMessage(JsonSerializer.Serialize(new { accountId = 5, cmd = "init", data })));

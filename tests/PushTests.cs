@@ -7,10 +7,10 @@ namespace NorreNo.Tests;
 /// <summary>The marketplace's chat push: login, expiry, keep-alive, session update, reconnect (jobs 3, 4, 5, 12, 16).</summary>
 public class PushTests
 {
-    static bool Status(Rig rig, bool expired) =>
+    internal static bool Status(Rig rig, bool expired) =>
         rig.AtHub("changeStatus").Any(x => JsonNode.Parse((string)x["data"]["agent"]) is var a && (bool)a["IsReady"] && (bool)a["IsExpired"] == expired);
 
-    static bool LoggedIn(Marketplace market, string token) =>
+    internal static bool LoggedIn(Marketplace market, string token) =>
         market.Frames.Contains($"420[\"login\",{{\"token\":\"{token}\",\"account_id\":\"0-555001\",\"app_id\":\"pmminichat\"}}]");
 
     [Fact]
@@ -55,16 +55,26 @@ public class PushTests
         await rig.Until(() => Status(rig, expired: false));
         Assert.True(LoggedIn(rig.Market, "push-token-101"));
     }
+}
 
+/// <summary>A lost push connection (job 16); its own class, as its waits are long.</summary>
+public class ReconnectTests
+{
     [Fact]
     public async Task LostPushIsReconnectedAndLoggedInAgain()
     {
         await using var rig = await Rig.Start();
-        await rig.Until(() => Status(rig, expired: false));
-        await rig.Market.App.StopAsync();
-        await Task.Delay(1000);
-        rig.Market = await Marketplace.Start(rig.MarketPort, Path.Combine(Rig.Stubs, "session.json"));
-        await rig.Until(() => LoggedIn(rig.Market, "push-token-101"), 40);
-        await rig.Until(() => rig.AtHub("changeStatus").Count == 2);
+        await rig.Until(() => PushTests.Status(rig, expired: false));
+        for (int outage = 1; outage <= 2; outage++)
+        {
+            await rig.Market.App.StopAsync();
+            await Task.Delay(1000);
+            rig.Market = await Marketplace.Start(rig.MarketPort, Path.Combine(Rig.Stubs, "session.json"));
+            // The first try comes at once, while the push is down; the next after a growing wait.
+            await rig.Until(() => PushTests.LoggedIn(rig.Market, "push-token-101"), 55);
+            await rig.Until(() => rig.AtHub("changeStatus").Count == outage + 1);
+            // The reconnect loop ends 30 s after its last try; the next outage needs a new one.
+            if (outage == 1) await Task.Delay(32000);
+        }
     }
 }
