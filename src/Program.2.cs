@@ -268,7 +268,7 @@ namespace NorreNo
             {
                 // The log text names OnTimerSendMessage, not this method, so search for that name
                 // when tracing errors.
-                Console.WriteLine($"OnTimerSendMessage step {Step}: {ex.Message}", "Error");
+                Console.WriteLine($"OnTimerSendMessage step {Step}: {ex.Message}");
                 Serilog.Log.Error($"OnTimerSendMessage step {Step}: {ex.Message}");
             }
         }

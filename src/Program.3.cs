@@ -134,11 +134,15 @@ namespace NorreNo
                     AutomaticRecoveryEnabled = true,
                 };
                 Step = 2;
-                // Each call replaces the shared ChatM connection and channel with new ones; the
-                // ones held before are not closed here.
-                ChatM._connection = factory.CreateConnection(); 
-                Step = 3;
-                ChatM._channel = ChatM._connection.CreateModel();
+                // The shared ChatM connection and channel are made on the first call and reused
+                // after; automatic recovery keeps them open. The lock keeps failures that come at
+                // once from making one each.
+                lock (BrokerLock)
+                {
+                    ChatM._connection ??= factory.CreateConnection(); 
+                    Step = 3;
+                    ChatM._channel ??= ChatM._connection.CreateModel();
+                }
                 Step = 4;
                 //init dictionary for argument
                 var argm = new Dictionary<string, object>();
@@ -278,6 +282,7 @@ namespace NorreNo
         public static bool IsExpired = true;
 
         public static List<ListRabbit> ListPsnRbt = new List<ListRabbit>();
+        private static readonly object BrokerLock = new object();
         /// <summary>
         /// Reconnect state: TimeReconnected and MaxReconnected hold the wait and the limit,
         /// CountReconnected counts the attempts, and IsRunningReconnect marks a reconnect in

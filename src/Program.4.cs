@@ -93,7 +93,7 @@ namespace NorreNo
                             step = 12;
                             // Dropping the "42" prefix leaves a JSON array of the form [eventName,
                             // payload].
-                            var msgNew = msg.Replace("42[", "[");
+                            var msgNew = msg.Substring(2);
                             var objWsMsg = JsonConvert.DeserializeObject<object[]>(msgNew);
                             if (objWsMsg != null)
                             {
@@ -215,7 +215,7 @@ namespace NorreNo
                         }
                         else if (msg.Substring(0, 3) == "430")
                         {
-                            var isSessionValid = msg.Replace("430", "");
+                            var isSessionValid = msg.Substring(3);
                             // The acknowledgement body is a JSON array. A single empty-string
                             // element means the chat session has expired.
                             var objWsMsg = JsonConvert.DeserializeObject<object[]>(isSessionValid);

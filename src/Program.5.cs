@@ -55,6 +55,7 @@ namespace NorreNo
                 {
                     Bot = null!;
                     Bot2 = null!;
+                    Inbox.botProcess = null!;
 
                     Log.Debug("uccessfully deactivated bot");
                 }

@@ -207,8 +207,8 @@ public partial class Program
                 {
                     // Losing the hub connection ends the whole process, so the agent never
                     // outlives the hub.
-                    Environment.Exit(0);
                     Console.WriteLine($"Agent Disconnection happened, type: {info.Type}, error: {info.Exception?.Message}");
+                    Environment.Exit(0);
                 }
               );
             Step = 8;

@@ -91,6 +91,15 @@ public sealed class Rig : IAsyncDisposable
     /// <summary>The messages that reached the marketplace's chat API.</summary>
     public List<JsonNode> Sent() => Market.Messages.Select(x => JsonNode.Parse(x)).ToList();
 
+    /// <summary>The agent's open TCP connections to the broker (port 5672), read from /proc.</summary>
+    public int BrokerConnections()
+    {
+        var sockets = Directory.GetFileSystemEntries($"/proc/{Agent.Id}/fd").Select(x => new FileInfo(x).LinkTarget)
+            .Where(x => x?.StartsWith("socket:[") == true).Select(x => x[8..^1]).ToHashSet();
+        return new[] { "/proc/net/tcp", "/proc/net/tcp6" }.SelectMany(File.ReadLines).Select(x => x.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            .Count(x => x[2].EndsWith(":1628") && x[3] == "01" && sockets.Contains(x[9]));
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

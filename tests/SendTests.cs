@@ -93,7 +93,11 @@ public class SendTests
         await using var rig = await Rig.Start(marketSession: marketSession);
         await rig.Queue(Reply("Outbox", "888004", "refused text", id: 41));
         await rig.Queue(Reply("Outbox", "888005", "", Files("missing.png"), id: 42));
-        await rig.Until(() => rig.Published().Count(x => (string)x["Source"] == "Failed") == 2, 20);
+        // An attachment list given as a JSON object: the error text has braces, and is still logged.
+        await rig.Queue(Reply("Outbox", "888006", "", "{\"Filename\":\"red.png\"}"));
+        await rig.Until(() => rig.Published().Count(x => (string)x["Source"] == "Failed") == 2 && rig.Out("OnTimerSendMessage step 7: Cannot deserialize"), 20);
+        // Both failures share one broker connection.
+        Assert.Equal(1, rig.BrokerConnections());
         var failed = rig.Published().Where(x => (string)x["Source"] == "Failed").ToDictionary(x => (string)x["ToId"]);
         Assert.Equal("Account", (string)failed["888004"]["Cmd"]);
         Assert.Equal("refused text", (string)failed["888004"]["Detail"]["Body"]);
