@@ -32,12 +32,6 @@ namespace NorreNo
             int Step = 0;
             try
             {
-                Step = 1;
-                List<RabbitMsg> LstDihapus = new();
-                Step = 2;
-                RabbitMsg backupMsg = msg;
-                RabbitMsg objMsg = msg;
-
                 Step = 3;
 
                 Campaign campaign = msg.Data;
@@ -64,7 +58,7 @@ namespace NorreNo
                         LstFiles.Add(new ObsalinFile() { Filename = ChatManagerShared.ChatM.Cfg.BaseUrl + "file/" + upload.Filename, Caption = "" });
                         // Adds one entry per attachment, keeping oriName the same length as
                         // LstFiles.
-                        oriName.Add((upload.OriginalName != null && upload.OriginalName != "") ? "[-|<=shopee=>|-]" : "[-|<=shopee=>|-]");
+                        oriName.Add("[-|<=shopee=>|-]");
                     }
                 }
                 Step = 8;
@@ -86,11 +80,11 @@ namespace NorreNo
                         }
                     }
                 }
-                else if (objMsg.Source == "BotpressCloud")
+                else if (msg.Source == "BotpressCloud")
                 {
                     // Data.Body holds the bot webhook JSON. If it deserializes to null or has no
                     // payload, nothing is sent.
-                    var resBot = JsonConvert.DeserializeObject<ChatManagerShared.ChatM.BotCloudWebhook>(objMsg.Data.Body);
+                    var resBot = JsonConvert.DeserializeObject<ChatManagerShared.ChatM.BotCloudWebhook>(msg.Data.Body);
                     if (resBot != null)
                     {
                         if (resBot.payload != null)
@@ -119,9 +113,6 @@ namespace NorreNo
                                 case "audio":
                                     if (resBot.payload.audioUrl != null)
                                     {
-                                        string audio = resBot.payload.audioUrl.ToString();
-                                        string[] mimetype = audio.Split('.');
-                                        string tipe = mimetype[mimetype.Length - 1];
                                         // Audio, video and file replies go out as text carrying
                                         // the URL, not as media.
                                         SendMessageText(long.Parse(msg.ToId), akunBot.BotName + ": Audio \n" + resBot.payload.audioUrl.ToString(), 0, 0, campaignResult.ProcessBy, IdAlias: msg.Data.Name);
@@ -137,9 +128,6 @@ namespace NorreNo
 
                                     if (resBot.payload.fileUrl != null && resBot.payload.title != null)
                                     {
-                                        string title = resBot.payload.title.ToString();
-                                        string[] mimetype = title.Split('.');
-                                        string tipe = mimetype[mimetype.Length - 1];
                                         SendMessageText(long.Parse(msg.ToId), akunBot.BotName + ": File \n" + resBot.payload.fileUrl.ToString(), 0, 0, campaignResult.ProcessBy, IdAlias: msg.Data.Name);
                                     }
                                     break;
