@@ -101,11 +101,11 @@ namespace NorreNo
                                 // The payload at index 1 is itself JSON encoded as a string, and
                                 // its message_content is encoded again. That makes three nested
                                 // deserializations before the actual chat message is reached.
-                                string test = objWsMsg[1]?.ToString();
-                                if (test != null)
+                                string payload = objWsMsg[1]?.ToString();
+                                if (payload != null)
                                 {
                                     step = 14;
-                                    var wsMsg = JsonConvert.DeserializeObject<ShopeeWsMessage>(test);
+                                    var wsMsg = JsonConvert.DeserializeObject<ShopeeWsMessage>(payload);
                                     if (wsMsg != null)
                                     {
                                         step = 15;
@@ -122,8 +122,7 @@ namespace NorreNo
                                                 if (pesan.from_id != _ShopeeSession.user.id)
                                                 {
                                                     step = 18;
-                                                    string pesanType = pesan.type;
-                                                    switch (pesanType)
+                                                    switch (pesan.type)
                                                     {
                                                         case "text":
                                                             Serilog.Log.Debug("From: " + pesan.from_user_name + " - " + pesan.content?.text);
@@ -146,13 +145,11 @@ namespace NorreNo
                                                             await RabbitContact(pesan, account);
                                                             break;
                                                     }
-                                                    pesanType = null;
                                                 }
                                                 else if (pesan.from_id == _ShopeeSession.user.id) //terkirim dari CS
                                                 {
                                                     step = 18;
-                                                    string pesanTypeSend = pesan.type;
-                                                    switch (pesanTypeSend)
+                                                    switch (pesan.type)
                                                     {
                                                         case "text":
                                                             Log.Debug("Send To: " + pesan.to_user_name + " - " + JsonConvert.SerializeObject(pesan.content?.text));
@@ -199,26 +196,19 @@ namespace NorreNo
                                                             await RabbitAccount(pesan, account, "0", 0, false);
                                                             break;
                                                     }
-                                                    pesanTypeSend = null;
                                                 }
-                                                pesan = null;
                                             }
-                                            content = null;
                                         }
-                                        wsMsg = null;
                                     }
-                                    test = null;
                                 }
-                                msgNew = null;
-                                objWsMsg = null;
                             }
                         }
                         else if (msg.Substring(0, 3) == "430")
                         {
-                            var isSessionValid = msg.Substring(3);
+                            var ack = msg.Substring(3);
                             // The acknowledgement body is a JSON array. A single empty-string
                             // element means the chat session has expired.
-                            var objWsMsg = JsonConvert.DeserializeObject<object[]>(isSessionValid);
+                            var objWsMsg = JsonConvert.DeserializeObject<object[]>(ack);
                             if (objWsMsg != null)
                             {
                                 if (objWsMsg.Length == 1)
@@ -251,8 +241,7 @@ namespace NorreNo
                                         }
                                         else
                                         {
-                                            var x = lastEmail.AddHours(6);
-                                            if (x < DateTime.Now)
+                                            if (lastEmail.AddHours(6) < DateTime.Now)
                                             {
                                                 emailCount += 1;
                                                 lastEmail = DateTime.Now;
@@ -275,8 +264,6 @@ namespace NorreNo
                                         // returns. Other frames are still handled meanwhile
                                         // because nothing awaits this method.
                                         await Task.Delay(300000);
-
-                                        agentMessage = null;
                                     }
                                     else
                                     {
@@ -293,11 +280,8 @@ namespace NorreNo
                                     }
                                 }
                             }
-                            isSessionValid = null;
-                            objWsMsg = null;
                         }
                     }
-                    msg = null;
                 }
             }
             catch (Exception e)
