@@ -39,8 +39,7 @@ namespace NorreNo
                         account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel,
                         account.BotUsername, account.BotPassword, account.BotOptions, account.Channel
                     );
-                    RsApi<object> rsBot;
-                    rsBot = await Bot.BotInit();
+                    RsApi<object> rsBot = await Bot.BotInit();
                     Bot2 = Bot;
                     // Points the inbox's bot callback at the newly built instance.
                     Inbox.botProcess = new AxInbox.BotProcess(Bot2.BotProcess);
@@ -49,7 +48,6 @@ namespace NorreNo
                     // or not.
                     if (rsBot.IsError) Log.Error("{0}", rsBot.ErrMsg);
                     else Log.Debug("{0}", rsBot.Output);
-                    rsBot = null!;
                 }
                 else
                 {

@@ -255,19 +255,18 @@ public partial class Program
     /// Only public static fields are set. The value is round-tripped through JSON to convert it to
     /// the field's declared type; a missing field or a failed conversion is logged and skipped.
     /// </summary>
-    static void SetStaticField(Type className, string fieldName, object value)
+    static void SetStaticField(Type targetClass, string fieldName, object value)
     {
-        var targetClass = className;
         if (targetClass == null)
         {
-            Console.WriteLine($"Class '{className}' not found.");
+            Console.WriteLine($"Class '{targetClass}' not found.");
             return;
         }
 
         var staticField = targetClass.GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
         if (staticField == null)
         {
-            Console.WriteLine($"Field '{fieldName}' not found in class '{className}'.");
+            Console.WriteLine($"Field '{fieldName}' not found in class '{targetClass}'.");
             return;
         }
 
@@ -279,7 +278,7 @@ public partial class Program
         }
         catch (Exception e)
         {
-            Console.WriteLine($"Error setting value for field '{fieldName}' in class '{className}': {e.Message}");
+            Console.WriteLine($"Error setting value for field '{fieldName}' in class '{targetClass}': {e.Message}");
         }
     }
 
