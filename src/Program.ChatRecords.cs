@@ -81,7 +81,7 @@ namespace NorreNo
                 "sticker" => $"https://deo.shopeemobile.com/shopee/shopee-sticker-live-id/packs/{message.content?.sticker_package_id}/{message.content?.sticker_id}@1x.png",
                 _ => ""
             };
-            RabbitMsg LstQueue = new RabbitMsg
+            RabbitMsg queueMsg = new RabbitMsg
             {
                 Id = IdGenerator2.NextId(),
                 TenantId = ChatM.CurrentUser.TenantId,
@@ -109,7 +109,7 @@ namespace NorreNo
             };
             var argm = new Dictionary<string, object> { { "x-message-ttl", ChatM.RabbitExpired } };
             string queue = ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain;
-            new RabbitMQAgent(clientAgent, Account, queue, true, false, false, argm).BasicPublish("", queue, null, JsonConvert.SerializeObject(LstQueue));
+            new RabbitMQAgent(clientAgent, Account, queue, true, false, false, argm).BasicPublish("", queue, null, JsonConvert.SerializeObject(queueMsg));
         }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace NorreNo
                 // longer than ChatM.RabbitExpired is dropped by the broker.
                 var rabbitMQAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, argm);
                 Step = 5;
-                RabbitMsg LstQueue = new RabbitMsg();
+                RabbitMsg queueMsg = new RabbitMsg();
                 Campaign Data = new Campaign();
                 CampaignResult Detail = new CampaignResult();
                 CampaignContact Contact = new CampaignContact();
@@ -220,22 +220,22 @@ namespace NorreNo
                     Step = 9;
                     // Every record gets a fresh queue id from IdGenerator2, so retrying the same
                     // failed message publishes a separate record.
-                    LstQueue.Id = IdGenerator2.NextId();
+                    queueMsg.Id = IdGenerator2.NextId();
                     // The tenant and secret come from ChatM.CurrentUser, which has to be set
                     // before this runs.
-                    LstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                    LstQueue.Secret = ChatM.CurrentUser.Secret;
-                    LstQueue.Cmd = "Account";
-                    LstQueue.Source = "Failed";
-                    LstQueue.SenderId = null;
-                    LstQueue.SenderName = "";
-                    LstQueue.ToId = to;
-                    LstQueue.CvrId = null;
-                    LstQueue.ToName = null;
-                    LstQueue.Data = Data;
-                    LstQueue.Detail = Detail;
-                    LstQueue.Created = DateTime.Now.ToUniversalTime();
-                    LstQueue.Contact = Contact;
+                    queueMsg.TenantId = ChatM.CurrentUser.TenantId;
+                    queueMsg.Secret = ChatM.CurrentUser.Secret;
+                    queueMsg.Cmd = "Account";
+                    queueMsg.Source = "Failed";
+                    queueMsg.SenderId = null;
+                    queueMsg.SenderName = "";
+                    queueMsg.ToId = to;
+                    queueMsg.CvrId = null;
+                    queueMsg.ToName = null;
+                    queueMsg.Data = Data;
+                    queueMsg.Detail = Detail;
+                    queueMsg.Created = DateTime.Now.ToUniversalTime();
+                    queueMsg.Contact = Contact;
                 }
                 catch (Exception x)
                 {
@@ -247,7 +247,7 @@ namespace NorreNo
                 // still be published.
                 Step = 99;
                 //send rabbitMq agen
-                rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(LstQueue));
+                rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(queueMsg));
             }
             catch (Exception x)
             {
