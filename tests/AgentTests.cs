@@ -7,7 +7,7 @@ using Xunit;
 
 namespace NorreNo.Tests;
 
-/// <summary>Start, settings and the hub's commands (jobs 1, 2, 13, 14, 15, 17).</summary>
+/// <summary>Start, settings and the hub's commands.</summary>
 public class AgentTests
 {
     [Fact]

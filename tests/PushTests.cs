@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NorreNo.Tests;
 
-/// <summary>The marketplace's chat push: login, expiry, keep-alive, session update, reconnect (jobs 3, 4, 5, 12, 16).</summary>
+/// <summary>The marketplace's chat push: login, expiry, keep-alive, session update, reconnect.</summary>
 public class PushTests
 {
     internal static bool Status(Rig rig, bool expired) =>
@@ -57,7 +57,7 @@ public class PushTests
     }
 }
 
-/// <summary>A lost push connection (job 16); its own class, as its waits are long.</summary>
+/// <summary>A lost push connection; its own class, as its waits are long.</summary>
 public class ReconnectTests
 {
     [Fact]

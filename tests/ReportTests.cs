@@ -3,7 +3,7 @@ using Xunit;
 
 namespace NorreNo.Tests;
 
-/// <summary>Chat messages reported to the hub as queue records (jobs 6, 7).</summary>
+/// <summary>Chat messages reported to the hub as queue records.</summary>
 public class ReportTests
 {
     static object Message(string id, long from, long to, string type, object content) => new

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NorreNo.Tests;
 
-/// <summary>What the hub hands the agent to send: replies, campaigns, bot answers, and failures (jobs 8-11).</summary>
+/// <summary>What the hub hands the agent to send: replies, campaigns, bot answers, and failures.</summary>
 public class SendTests
 {
     static object Reply(string source, string toId, string body, string attachment = null, string note = null, long id = 0) => new
